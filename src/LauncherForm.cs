@@ -11,7 +11,7 @@ namespace ScreenLockTimer;
 // 定期的にスケジュールを確認して、時間になったら OverlayForm を表示する。
 public class LauncherForm : Form
 {
-    private readonly System.Windows.Forms.Timer _watchTimer;
+    private readonly System.Timers.Timer _watchTimer;
     private readonly NotifyIcon _trayIcon;
     private readonly ContextMenuStrip _trayMenu;
     private bool _allowClose;
@@ -38,9 +38,12 @@ public class LauncherForm : Form
             ContextMenuStrip = _trayMenu
         };
 
+        // The hidden form never shows, so its handle is made here: Close needs it to end
+        // Application.Run, and the timer needs it to call CheckSchedule on this thread.
+        CreateHandle();
         // With a 20-second interval, an overlay can appear up to that long after a window opens.
-        _watchTimer = new System.Windows.Forms.Timer { Interval = 20000 };
-        _watchTimer.Tick += (_, _) => CheckSchedule();
+        _watchTimer = new System.Timers.Timer { Interval = 20000, SynchronizingObject = this };
+        _watchTimer.Elapsed += (_, _) => CheckSchedule();
         _watchTimer.Start();
 
         // 常駐開始時点で時間内なら即時表示
@@ -51,7 +54,7 @@ public class LauncherForm : Form
     {
         try
         {
-            return Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? SystemIcons.Application;
+            return Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Application;
         }
         catch (Exception)
         {

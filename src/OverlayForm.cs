@@ -193,6 +193,7 @@ public class OverlayForm : Form
             var width = ClientSize.Width * _revealStep / RevealSteps;
             _backgroundBox.Region = new Region(new Rectangle(0, 0, width, ClientSize.Height));
         }
+        _backgroundBox.Invalidate();
         // The replaced region is disposed only after the new one is assigned, so each tick
         // releases the previous one.
         oldRegion?.Dispose();
