@@ -148,7 +148,8 @@ public class OverlayForm : Form
             {
                 // FileStream でファイルを掴んだままにするとプロセス終了まで読み取りロックが残り、
                 // 次回起動時にファイルが削除できなくなるため、バイト列に読んですぐ閉じる
-                using var ms = new System.IO.MemoryStream(File.ReadAllBytes(path));
+                // Image は元のストリームを使い続けるので、MemoryStream は閉じずに画像へ預ける
+                var ms = new System.IO.MemoryStream(File.ReadAllBytes(path));
                 _backgroundBox.Image = Image.FromStream(ms);
             }
         }
@@ -343,6 +344,19 @@ public class OverlayForm : Form
         _revealTimer?.Dispose();
         _revealTimer = null;
     }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        // Neither the picture box nor the labels dispose what was assigned to them.
+        if (disposing)
+        {
+            _backgroundBox.Image?.Dispose();
+            _countdownLabel.Font.Dispose();
+            _companyLabel.Font.Dispose();
+        }
+    }
+
     private nint SetHook(LowLevelKeyboardProc proc)
     {
         using var curProcess = System.Diagnostics.Process.GetCurrentProcess();
