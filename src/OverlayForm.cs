@@ -306,10 +306,9 @@ public class OverlayForm : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-        var fromUser = e.CloseReason == CloseReason.UserClosing;
         // User closes are cancelled until Unlock sets the flag; other reasons, such as a system
         // shutdown, proceed and restore the environment.
-        if (!_unlocked && fromUser)
+        if (!_unlocked && e.CloseReason == CloseReason.UserClosing)
         {
             e.Cancel = true;
             return;
